@@ -69,12 +69,13 @@ public class AccountManager : WeldaNex.SingletonBase<AccountManager>
     }
 
     /// <summary>
-    /// Deletes every PlayerPrefs key, not just the account keys. The static caches for the password
-    /// and date are not cleared.
+    /// Deletes every PlayerPrefs key, not just the account keys, and clears the cached values.
     /// </summary>
     public void UserReset()
     {
         UserID = string.Empty;
+        _password = string.Empty;
+        _date = string.Empty;
         PlayerPrefs.DeleteAll();
         PlayerPrefs.Save();
     }
@@ -118,7 +119,7 @@ public class AccountManager : WeldaNex.SingletonBase<AccountManager>
         var decStr = EncryptUtility.DecryptRJ256(encStr);
 
         // タブで３桁以上存在するかチェックする
-        var sp = decStr.Split('\t');
+        var sp = decStr.TrimEnd('\t').Split('\t');
         // Fewer than 3 fields means the string cannot hold a timestamp, an ID and a password.
         if (sp.Length < 3) 
         {
@@ -126,8 +127,8 @@ public class AccountManager : WeldaNex.SingletonBase<AccountManager>
             return false;
         }
 
-        // Any empty field is rejected. The trailing tab written by GetUserContext leaves an empty
-        // last field when this string is split.
+        // Any empty field is rejected; the trailing tab that GetUserContext writes is dropped before
+        // the split.
         for (int i = 0; i < sp.Length; i++)
         {
             if (string.IsNullOrEmpty(sp[i])) 

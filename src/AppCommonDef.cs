@@ -16,6 +16,17 @@ class AppCommonDef {
     public static string ADJUST_APP_TOKEN = "YOUR_ADJUST_APP_TOKEN";
     #endregion
 
+    #region 課金
+    /// <summary>
+    /// ストアに登録する商品ID（すべて消費型）
+    /// </summary>
+    public static string[] PURCHASE_PRODUCT_ID_LIST = {
+        "jp.co.company.applicationname.item001",
+        "jp.co.company.applicationname.item002",
+        "jp.co.company.applicationname.item003",
+    };
+    #endregion
+
     #region アプリ起動時エラー
     public static string WEBVIEW_LOAD_ERROR = "読み込みに失敗しました\nトップページへ戻ります";
     public static string APP_VERSION_CHECK_URL_ERROR = "エラーが発生しました\nアプリを終了します";

@@ -16,6 +16,11 @@ public class AppManager : MonoBehaviour {
                                         AppCommonDef.DIALOG_NO,
                                         AppCommonDef.DIALOG_CLOSE);
 
+        // Adjust初期化
+        var adjustEnvironment = (AppEnvironmentSettings.Instance.currentEnvironment == AppEnvironmentSettings.ENVIRONMENT_KIND.PRODUCTION)
+                                ? com.adjust.sdk.AdjustEnvironment.Production : com.adjust.sdk.AdjustEnvironment.Sandbox;
+        com.adjust.sdk.Adjust.start(new com.adjust.sdk.AdjustConfig(AppCommonDef.ADJUST_APP_TOKEN, adjustEnvironment));
+
         // アプリバージョンチェック
         yield return appVersionCheck();
 
@@ -52,8 +57,7 @@ public class AppManager : MonoBehaviour {
 
     IEnumerator appVersionCheck() {
         string url = AppEnvironmentSettings.Instance.GetCurrentVersionCheckURL();
-        // A null URL would throw here instead of showing the dialog.
-        if (string.IsNullOrEmpty(url.ToString())) {
+        if (string.IsNullOrEmpty(url)) {
             yield return ShowSubmitDilaogEnumlator(AppCommonDef.APP_VERSION_CHECK_URL_ERROR, true);
             yield break;
         }
