@@ -235,6 +235,7 @@ namespace UnityEngine
         private static readonly HttpClient _http = new HttpClient(new HttpClientHandler { UseProxy = false }) { Timeout = Timeout.InfiniteTimeSpan };
         private readonly CancellationTokenSource _cancel = new CancellationTokenSource();
         private volatile bool _done;
+        private volatile float _progress;
         private byte[] _bytes;
         private string _error;
         private AssetBundle _assetBundle;
@@ -256,9 +257,21 @@ namespace UnityEngine
                     _bytes = await File.ReadAllBytesAsync(new Uri(url).LocalPath, _cancel.Token);
                     return;
                 }
-                using (var response = post == null ? await _http.GetAsync(url, _cancel.Token) : await _http.PostAsync(url, post, _cancel.Token))
+                var request = new HttpRequestMessage(post == null ? HttpMethod.Get : HttpMethod.Post, url) { Content = post };
+                using (var response = await _http.SendAsync(request, HttpCompletionOption.ResponseHeadersRead, _cancel.Token))
+                using (var stream = await response.Content.ReadAsStreamAsync(_cancel.Token))
                 {
-                    _bytes = await response.Content.ReadAsByteArrayAsync(_cancel.Token);
+                    // progress rises with the bytes received, where the length is known
+                    var length = response.Content.Headers.ContentLength;
+                    var body = new MemoryStream();
+                    var buffer = new byte[16384];
+                    int read;
+                    while ((read = await stream.ReadAsync(buffer, _cancel.Token)) > 0)
+                    {
+                        body.Write(buffer, 0, read);
+                        if (length > 0) _progress = (float)body.Length / length.Value;
+                    }
+                    _bytes = body.ToArray();
                     if (!response.IsSuccessStatusCode) _error = (int)response.StatusCode + " " + response.ReasonPhrase;
                 }
             }
@@ -273,7 +286,7 @@ namespace UnityEngine
         }
 
         public bool isDone { get { return _done; } }
-        public float progress { get { return _done ? 1f : 0f; } }
+        public float progress { get { return _done ? 1f : _progress; } }
         public string error { get { return _done ? _error : null; } }
         public string text { get { return _done && _bytes != null ? Encoding.UTF8.GetString(_bytes) : string.Empty; } }
 

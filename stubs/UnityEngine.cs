@@ -90,11 +90,7 @@ namespace UnityEngine
         public Transform parent;
         public Vector3 localPosition;
         public Vector3 localScale = new Vector3(1f, 1f, 1f);
-        public Vector3 position
-        {
-            get { return parent == null ? localPosition : parent.position + localPosition; }
-            set { localPosition = parent == null ? value : value - parent.position; }
-        }
+        public Vector3 position { get { return parent == null ? localPosition : parent.position + localPosition; } }
     }
 
     public struct Vector3
@@ -102,7 +98,6 @@ namespace UnityEngine
         public float x, y, z;
         public Vector3(float x, float y, float z) { this.x = x; this.y = y; this.z = z; }
         public static Vector3 operator +(Vector3 a, Vector3 b) { return new Vector3(a.x + b.x, a.y + b.y, a.z + b.z); }
-        public static Vector3 operator -(Vector3 a, Vector3 b) { return new Vector3(a.x - b.x, a.y - b.y, a.z - b.z); }
     }
 
     public class MonoBehaviour : Component
