@@ -8,7 +8,7 @@ public class DialogManager : MonoBehaviour
 {
     private static DialogManager _instance;
     private readonly Queue<KeyValuePair<string, Action<bool>>> _open = new Queue<KeyValuePair<string, Action<bool>>>();
-    private string _decide, _cancel, _close;
+    private string _close;
 
     public static DialogManager Instance
     {
@@ -22,12 +22,7 @@ public class DialogManager : MonoBehaviour
     /// <summary>Stand-in only: the message of the dialog open now, or null.</summary>
     public string Message { get { return _open.Count == 0 ? null : _open.Peek().Key; } }
 
-    public void SetLabel(string decide, string cancel, string close)
-    {
-        _decide = decide;
-        _cancel = cancel;
-        _close = close;
-    }
+    public void SetLabel(string decide, string cancel, string close) { _close = close; }
 
     public void ShowSubmitDialog(string message, Action<bool> callback)
     {

@@ -21,7 +21,6 @@ namespace UnityEngine
         // As in Unity, a destroyed object compares equal to null.
         public static bool operator ==(Object a, Object b) { return IsNull(a) ? IsNull(b) : !IsNull(b) && ReferenceEquals(a, b); }
         public static bool operator !=(Object a, Object b) { return !(a == b); }
-        public static implicit operator bool(Object o) { return !IsNull(o); }
         private static bool IsNull(Object o) { return ReferenceEquals(o, null) || o.destroyed; }
         public override bool Equals(object o) { return ReferenceEquals(this, o); }
         public override int GetHashCode() { return base.GetHashCode(); }

@@ -18,9 +18,8 @@ public class WebViewObject : MonoBehaviour
 
     /// <summary>Stand-in only: the code given to EvaluateJS, in order.</summary>
     public readonly List<string> EvaluatedJS = new List<string>();
-    /// <summary>Stand-in only: the margins last set, and the visibility.</summary>
-    public int MarginLeft, MarginTop, MarginRight, MarginBottom;
-    public bool Visible;
+    /// <summary>Stand-in only: the top margin last set.</summary>
+    public int MarginTop;
 
     /// <summary>Stand-in only: the page shown now.</summary>
     public string URL { get { return _index < 0 ? null : _history[_index]; } }
@@ -32,15 +31,8 @@ public class WebViewObject : MonoBehaviour
         _onLoaded = ld;
     }
 
-    public void SetMargins(int left, int top, int right, int bottom)
-    {
-        MarginLeft = left;
-        MarginTop = top;
-        MarginRight = right;
-        MarginBottom = bottom;
-    }
-
-    public void SetVisibility(bool v) { Visible = v; }
+    public void SetMargins(int left, int top, int right, int bottom) { MarginTop = top; }
+    public void SetVisibility(bool v) { }
     public void SetBounceEnable(bool enable) { }
     public void SetScrollEnable(bool enable) { }
 
