@@ -9,5 +9,9 @@ log=stubs/GameServer/bin/gameserver.log
 stubs/GameServer/bin/Debug/net10.0/GameServer Resources/AppEnvironmentSettings.json > "$log" 2>&1 &
 server=$!
 trap 'kill $server 2>/dev/null' EXIT
-until grep -q Listening "$log"; do sleep 0.2; done
+# A server that ends before it listens: its log says why.
+until grep -q Listening "$log"; do
+    kill -0 $server 2>/dev/null || { cat "$log"; exit 1; }
+    sleep 0.2
+done
 dotnet example/bin/Debug/net10.0/Example.dll

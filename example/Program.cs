@@ -43,7 +43,15 @@ public static class Host
         {
             return false;
         }
-        webView.CallFromJS(parts[1]);
+        // Unityと同じく、メッセージの例外はログに出してフレームを続ける
+        try
+        {
+            webView.CallFromJS(parts[1]);
+        }
+        catch (Exception e)
+        {
+            UnityEngine.Debug.LogError(e);
+        }
         return true;
     }
 }

@@ -1,6 +1,7 @@
 // Stand-in for gree's unity-webview plugin (WebViewObject): a browser without a screen. LoadURL GETs
 // http(s) URLs and reads android_asset files (StreamingAssets, as on Android); success calls ld and adds
-// the URL to a history that back and forward move in, failure calls err; EvaluateJS prints and is recorded.
+// the URL to a history that back and forward move in, failure calls err; EvaluateJS prints and is recorded;
+// SetMargins prints too.
 using System;
 using System.Collections.Generic;
 using UnityEngine;
@@ -31,7 +32,11 @@ public class WebViewObject : MonoBehaviour
         _onLoaded = ld;
     }
 
-    public void SetMargins(int left, int top, int right, int bottom) { MarginTop = top; }
+    public void SetMargins(int left, int top, int right, int bottom)
+    {
+        Console.WriteLine(name + ": SetMargins(" + left + ", " + top + ", " + right + ", " + bottom + ")");
+        MarginTop = top;
+    }
     public void SetVisibility(bool v) { }
     public void SetBounceEnable(bool enable) { }
     public void SetScrollEnable(bool enable) { }

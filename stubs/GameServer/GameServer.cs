@@ -1,5 +1,5 @@
-// Stand-in for the game's server: the version check, the top page and the purchase API,
-// served on 127.0.0.1 with HttpListener.
+// Stand-in for the game's server: the version check, the top page, the purchase API and the files of a
+// bundles folder under the asset bundle URL, served on 127.0.0.1 with HttpListener.
 using System.Net;
 using System.Security.Cryptography;
 using System.Text;
@@ -12,7 +12,9 @@ public class GameServer
     public const int PurchaseLimit = 10;
 
     private readonly string versionPath;
+    private readonly string bundlesPath;
     private readonly string versionRoute;
+    private readonly string bundlesRoute;
     private readonly string topRoute;
     private readonly string purchaseRoute;
     private readonly List<string> prefixes = new List<string>();
@@ -27,23 +29,31 @@ public class GameServer
     /// <summary>The scheme://host:port/ prefixes it listens on.</summary>
     public IReadOnlyList<string> Prefixes { get { return prefixes; } }
 
-    /// <summary>Takes the current environment's URLs from the settings JSON.</summary>
-    public GameServer(string settingsPath, string versionPath)
+    /// <summary>Takes the current environment's URLs from the settings JSON; an empty URL is left out.</summary>
+    public GameServer(string settingsPath, string versionPath, string bundlesPath = null)
     {
         this.versionPath = versionPath;
+        this.bundlesPath = bundlesPath;
         using var doc = JsonDocument.Parse(File.ReadAllText(settingsPath));
         var root = doc.RootElement;
         int env = root.GetProperty("currentEnvironment").GetInt32();
-        Uri Url(string field) { return new Uri(root.GetProperty(field).GetProperty("array")[env].GetString()); }
+        Uri Url(string field)
+        {
+            string url = root.GetProperty(field).GetProperty("array")[env].GetString();
+            return string.IsNullOrEmpty(url) ? null : new Uri(url);
+        }
 
         var version = Url("versionCheckURL");
         var top = Url("appTopURL_Android");
         var api = Url("apiURL_Android");
-        versionRoute = version.AbsolutePath;
-        topRoute = top.AbsolutePath;
-        purchaseRoute = api.AbsolutePath + "Purchase/PurchaseExec/";
-        foreach (var u in new[] { version, top, api })
+        var bundles = Url("assetBundleURL");
+        versionRoute = version?.AbsolutePath;
+        topRoute = top?.AbsolutePath;
+        purchaseRoute = api == null ? null : api.AbsolutePath + "Purchase/PurchaseExec/";
+        bundlesRoute = bundles?.AbsolutePath;
+        foreach (var u in new[] { version, top, api, bundles })
         {
+            if (u == null) continue;
             string prefix = u.Scheme + "://" + u.Host + ":" + u.Port + "/";
             if (!prefixes.Contains(prefix)) prefixes.Add(prefix);
         }
@@ -103,6 +113,11 @@ public class GameServer
                 using (var reader = new StreamReader(req.InputStream, Encoding.UTF8)) body = reader.ReadToEnd();
                 Reply(res, 200, "application/json", Purchase(HttpUtility.ParseQueryString(body)));
             }
+            else if (req.HttpMethod == "GET" && BundleFile(path) is string file)
+            {
+                // Read anew each time, as the version file is.
+                Reply(res, 200, "application/octet-stream", File.ReadAllBytes(file));
+            }
             else
             {
                 Reply(res, 404, "text/plain", "Not Found");
@@ -114,6 +129,14 @@ public class GameServer
             Console.WriteLine("error: " + e.Message);
             try { res.Abort(); } catch (Exception) { }
         }
+    }
+
+    /// <summary>The file of the bundles folder that the path names under the asset bundle URL, or null.</summary>
+    private string BundleFile(string path)
+    {
+        if (bundlesPath == null || bundlesRoute == null || !path.StartsWith(bundlesRoute)) return null;
+        string file = Path.Combine(bundlesPath, path.Substring(bundlesRoute.Length));
+        return File.Exists(file) ? file : null;
     }
 
     /// <summary>PurchaseExec: credits the price to the token when token, productId and receiptData are given.</summary>
@@ -157,7 +180,11 @@ public class GameServer
 
     private static void Reply(HttpListenerResponse res, int status, string contentType, string text)
     {
-        byte[] bytes = Encoding.UTF8.GetBytes(text);
+        Reply(res, status, contentType, Encoding.UTF8.GetBytes(text));
+    }
+
+    private static void Reply(HttpListenerResponse res, int status, string contentType, byte[] bytes)
+    {
         res.StatusCode = status;
         res.ContentType = contentType;
         res.ContentLength64 = bytes.Length;
