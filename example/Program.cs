@@ -1,6 +1,6 @@
-// ホスト側（Unity が最初のシーンでしていること）だけを受け持つ。
-// 標準入力の1行 "<GameObject名> <メッセージ>" をそのオブジェクトの WebView にページからの post として渡し、
-// "dialog ok" / "dialog cancel" で開いているダイアログに答える。
+// ホスト側（Unityが最初のシーンでしていること）だけを受け持つ。
+// 標準入力の1行"<GameObject名> <メッセージ>"をそのオブジェクトのWebViewにページからのpostとして渡し、
+// "dialog ok" / "dialog cancel"で開いているダイアログに答える。
 using System;
 using System.Collections.Concurrent;
 using System.Diagnostics;
@@ -10,7 +10,7 @@ using UnityEngine;
 public static class Host
 {
     /// <summary>
-    /// 最初のシーンが持つ GameObject を作る
+    /// 最初のシーンが持つGameObjectを作る
     /// </summary>
     public static void CreateScene()
     {
@@ -19,7 +19,7 @@ public static class Host
     }
 
     /// <summary>
-    /// 1行を渡す。相手（オブジェクトの WebView、開いているダイアログ）がまだいなければ false
+    /// 1行を渡す。相手（オブジェクトのWebView、開いているダイアログ）がまだいなければfalse
     /// </summary>
     public static bool Handle(string line)
     {
@@ -96,7 +96,7 @@ public static class Program
             Engine.Frame();
             Thread.Sleep(16);
         }
-        // Quit の後の OnApplicationQuit
+        // Quitの後のOnApplicationQuit
         Engine.Frame();
     }
 }

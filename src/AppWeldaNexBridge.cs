@@ -3,18 +3,18 @@ using System.IO;
 using UnityEngine;
 
 /// <summary>
-/// WeldaNex ライブラリの初期化（マスタDB、リソース、アセットバンドルのマニフェスト）
+/// WeldaNexライブラリの初期化（マスタDB、リソース、アセットバンドルのマニフェスト）
 /// </summary>
 public class AppWeldaNexBridge : WeldaNex.SingletonBase<AppWeldaNexBridge>
 {
     /// <summary>
-    /// StreamingAssets に同梱するマスタDB（暗号化なし）
+    /// StreamingAssetsに同梱するマスタDB（暗号化なし）
     /// </summary>
     public const string MASTER_DB_FILE = "master.db";
     public const int MASTER_DB_CODE = 0;
 
     /// <summary>
-    /// マスタの PARENT_BUNDLE_ID が指すマニフェスト
+    /// マスタのPARENT_BUNDLE_IDが指すマニフェスト
     /// </summary>
     public const int MANIFEST_ID = 0;
 

@@ -6,27 +6,24 @@ using Org.BouncyCastle.Crypto.Modes;
 using Org.BouncyCastle.Crypto.Parameters;
 
 /// <summary>
-/// 文字列の暗号化・復号.
-/// Rijndael (256bit ブロック, 256bit 鍵), CBC, ゼロパディング. 暗号文は Base64.
+/// 文字列の暗号化・復号
+/// Rijndael（256bitブロック、256bit鍵）、CBC、ゼロパディング。暗号文はBase64
 /// </summary>
 public class EncryptUtility
 {
-    private const string KEY = "Wn7qR2xLp9TzK4vB8mYc3HsD6fJgA1eU";    // 32 文字 (256bit)
-    private const string IV = "hT5kQ9wZr2NbX7cV4mLp8sGy3JdF6uEa";     // 32 文字 (256bit)
+    private const string KEY = "Wn7qR2xLp9TzK4vB8mYc3HsD6fJgA1eU";    // 32文字（256bit）
+    private const string IV = "hT5kQ9wZr2NbX7cV4mLp8sGy3JdF6uEa";     // 32文字（256bit）
     private const int BLOCK_SIZE = 32;
 
-    // 復号結果が UTF-8 として不正なら例外にする
-    private static readonly Encoding _strictUtf8 = new UTF8Encoding(false, true);
-
     /// <summary>
-    /// 暗号化.
+    /// 暗号化
     /// </summary>
-    /// <returns>Base64 の暗号文.</returns>
+    /// <returns>Base64の暗号文</returns>
     public static string EncryptRJ256(string plainText)
     {
-        byte[] plain = Encoding.UTF8.GetBytes(plainText ?? string.Empty);
+        byte[] plain = Encoding.UTF8.GetBytes(plainText);
 
-        // 32 バイトの倍数になるまで 0 を詰める (割り切れる場合は詰めない)
+        // 32バイトの倍数になるまで0を詰める（割り切れる場合は詰めない）
         int paddedLength = (plain.Length + BLOCK_SIZE - 1) / BLOCK_SIZE * BLOCK_SIZE;
         byte[] padded = new byte[paddedLength];
         Array.Copy(plain, padded, plain.Length);
@@ -36,27 +33,17 @@ public class EncryptUtility
     }
 
     /// <summary>
-    /// 復号.
-    /// URL エスケープされた Base64 もそのまま受け付ける.
+    /// 復号
+    /// URLエスケープされたBase64もそのまま受け付ける
     /// </summary>
-    /// <returns>平文. 復号できない場合は空文字.</returns>
+    /// <returns>平文。復号できない場合は空文字</returns>
     public static string DecryptRJ256(string cipherText)
     {
-        if (string.IsNullOrEmpty(cipherText))
-        {
-            return string.Empty;
-        }
-
         try
         {
-            // %XX を戻す ('+' はそのまま残る)
+            // %XXを戻す（'+'はそのまま残る）
             string base64 = Uri.UnescapeDataString(cipherText);
             byte[] encrypted = Convert.FromBase64String(base64);
-            if (encrypted.Length == 0 || encrypted.Length % BLOCK_SIZE != 0)
-            {
-                return string.Empty;
-            }
-
             byte[] decrypted = process(false, encrypted);
 
             // 末尾のゼロパディングを取り除く
@@ -66,7 +53,7 @@ public class EncryptUtility
                 length--;
             }
 
-            return _strictUtf8.GetString(decrypted, 0, length);
+            return Encoding.UTF8.GetString(decrypted, 0, length);
         }
         catch (Exception)
         {
@@ -75,7 +62,7 @@ public class EncryptUtility
     }
 
     /// <summary>
-    /// Rijndael-256 CBC で暗号化・復号する. 入力は 32 バイトの倍数であること.
+    /// Rijndael-256 CBCで暗号化・復号する。入力は32バイトの倍数であること
     /// </summary>
     private static byte[] process(bool forEncryption, byte[] input)
     {

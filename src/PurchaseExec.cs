@@ -5,7 +5,7 @@
 public class PurchaseExec
 {
     /// <summary>
-    /// 0 なら成功
+    /// 0なら成功
     /// </summary>
     public int ErrorCode;
     public string Price;

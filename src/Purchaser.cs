@@ -3,13 +3,12 @@ using System.Collections.Generic;
 using UnityEngine.Purchasing;
 
 /// <summary>
-/// 課金処理（Unity IAP のストアリスナー）
+/// 課金処理（Unity IAPのストアリスナー）
 /// ストアから届いた購入はサーバで処理が終わるまで保留（Pending）にしておく
 /// </summary>
 public class Purchaser : WeldaNex.SingletonBase<Purchaser>, IStoreListener
 {
     private IStoreController storeController;
-    private IExtensionProvider storeExtensionProvider;
     private bool isInitializing = false;
 
     // 購入要求に対するコールバック
@@ -20,14 +19,14 @@ public class Purchaser : WeldaNex.SingletonBase<Purchaser>, IStoreListener
     private List<Product> pendingProducts = new List<Product>();
 
     /// <summary>
-    /// ストアの商品一覧（初期化前は null）
+    /// ストアの商品一覧（初期化前はnull）
     /// </summary>
     public Product[] Products {
         get { return (storeController == null) ? null : storeController.products.all; }
     }
 
     /// <summary>
-    /// 商品を登録して IAP を初期化する（一度だけ）
+    /// 商品を登録してIAPを初期化する（一度だけ）
     /// </summary>
     public void Initialize()
     {
@@ -58,16 +57,9 @@ public class Purchaser : WeldaNex.SingletonBase<Purchaser>, IStoreListener
     /// </summary>
     public void BuyProductID(string productId, string payload, Action<Product> onSuccess, Action<Product, PurchaseFailureReason> onFailure)
     {
-        Product product = GetProduct(productId);
-        if (product == null)
-        {
-            AppDebug.LogError("購入できない商品です:" + productId);
-            onFailure(product, (storeController == null) ? PurchaseFailureReason.PurchasingUnavailable : PurchaseFailureReason.ProductUnavailable);
-            return;
-        }
         purchaseSuccess = onSuccess;
         purchaseFailure = onFailure;
-        storeController.InitiatePurchase(product, payload);
+        storeController.InitiatePurchase(GetProduct(productId), payload);
     }
 
     /// <summary>
@@ -90,7 +82,6 @@ public class Purchaser : WeldaNex.SingletonBase<Purchaser>, IStoreListener
     public void OnInitialized(IStoreController controller, IExtensionProvider extensions)
     {
         storeController = controller;
-        storeExtensionProvider = extensions;
         isInitializing = false;
     }
 

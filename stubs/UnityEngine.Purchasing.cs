@@ -8,7 +8,7 @@ using System.Linq;
 namespace UnityEngine.Purchasing
 {
     public enum ProductType { Consumable }
-    public enum PurchaseFailureReason { PurchasingUnavailable, ProductUnavailable, PaymentDeclined, UserCancelled }
+    public enum PurchaseFailureReason { PaymentDeclined, UserCancelled }
     public enum PurchaseProcessingResult { Pending }
     public enum InitializationFailureReason { PurchasingUnavailable }
 

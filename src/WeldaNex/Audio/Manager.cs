@@ -17,7 +17,7 @@ namespace WeldaNex.Audio
 		// Static Function
 		//----------------------------------------------------------
 		/// <summary>
-		/// 再生. A looping play is made a BGM and any other an SE, until setUpMain corrects the
+		/// Plays: a looping play is made a BGM and any other an SE, until setUpMain corrects the
 		/// type from the clip's name; a fadeTime above 0 fades in.
 		/// </summary>
 		public static void Play(string resID, float volume, bool loop, float fadeTime, System.Action onComplete)
@@ -26,7 +26,7 @@ namespace WeldaNex.Audio
 		}
 
 		/// <summary>
-		/// 停止. An ID with no player does nothing.
+		/// Stops; an ID with no player does nothing.
 		/// </summary>
 		public static void Stop(string resID, bool fade, float fadeTime)
 		{
