@@ -201,6 +201,7 @@ public class WebDisplay : MonoBehaviour
             {
                 loadErrorDisp = false;
                 DialogManager.Instance.ShowSubmitDialog(AppCommonDef.WEBVIEW_LOAD_ERROR, (result) => {
+                    loadErrorDisp = true;
                     OpenTopPage();
                 });
             }
@@ -566,7 +567,10 @@ public class WebDisplay : MonoBehaviour
                 string[] pn = keyValueParam[idx].Split('=');
                 if (pn.Length == 1)
                 {
-                    ret.Add(commandParamID[pn[0]], "none");
+                    if (commandParamID.ContainsKey(pn[0]))
+                    {
+                        ret.Add(commandParamID[pn[0]], "none");
+                    }
                 }
                 else if (2 < pn.Length)
                 {

@@ -187,6 +187,17 @@ public class WeldaNexTests : IDisposable
         Assert.False(new ParsedResourceMST(1).Parse("none"));
         // A db code never added.
         Assert.False(new ParsedResourceMST(7).ParseByPK("RES_ID_SYSTEM_1"));
+
+        // A bundle row reverted to a dictionary reads back whole.
+        var bundle = new ParsedBundleMST(1);
+        Assert.True(bundle.Parse(new BundleRow().Reverted));
+        Assert.Equal((3, "main", 2, ParsedBundleMST.BUNDLE_LOAD_MODE.PRELOAD), (bundle.BundleID, bundle.BundleName, bundle.ParentBundleID, bundle.LoadMode));
+    }
+
+    private class BundleRow : ParsedBundleMST
+    {
+        public BundleRow() : base(3, "main", 2, BUNDLE_LOAD_MODE.PRELOAD) { }
+        public Dictionary<string, string> Reverted { get { return Revert(); } }
     }
 
     [Fact]
@@ -199,6 +210,9 @@ public class WeldaNexTests : IDisposable
         DB.DirectInsertQuery(path, new List<ParsedBundleMST> { new ParsedBundleMST(2, "main", 0, ParsedBundleMST.BUNDLE_LOAD_MODE.PRELOAD) },
             ParsedBundleMST.TABLE_NAME, ParsedBundleMST.COLUMNS_STRING_ARRAY, null);
         Assert.Equal(new[] { 1, 2 }, progress);
+        // A second row with the same ID is refused, not written over the first.
+        Assert.ThrowsAny<Exception>(() => DB.DirectInsertQuery(path, new List<ParsedResourceMST> { Res("b", "Q/") },
+            ParsedResourceMST.TABLE_NAME, ParsedResourceMST.COLUMNS_STRING_ARRAY, null));
 
         var rows = DB.DirectSelectQuery(path, "SELECT * FROM RES_ID_INFO_MST ORDER BY RESOURCE_ID");
         var cols = ParsedResourceMST.COLUMNS_STRING_ARRAY;
@@ -306,6 +320,17 @@ public class WeldaNexTests : IDisposable
         // Done: nothing pending and the queue emptied.
         Assert.Equal("", RM.Instance.StaticGetProgress());
         Assert.DoesNotContain("main>", RM.Instance.StaticLoadingLog);
+    }
+
+    [Fact]
+    public void ResourceBundleThatCannotBeFoundAnswersNull()
+    {
+        // Bundle 1's manifest was never registered; bundle 5 has no row.
+        Open(MakeDB(new[] { Res("bgm_a", "", 1, LM.FORCE_BUNDLE), Res("bgm_b", "", 5, LM.FORCE_BUNDLE) }, Bundle(1, "main")));
+        RM.Instance.Init(1, false);
+
+        Assert.Null(Get<AudioClip>("RES_ID_BGM_A"));
+        Assert.Null(Get<AudioClip>("RES_ID_BGM_B"));
     }
 
     [Fact]

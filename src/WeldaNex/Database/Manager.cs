@@ -31,8 +31,9 @@ namespace WeldaNex.Database
 
 			public void Open(bool isEncrypt, string encryptPassward)
 			{
-				// A missing file leaves _db null, and later queries on this DBInfo run against
-				// null.
+				// An open connection is closed first. A missing file leaves _db null, which the
+				// queries check before they run.
+				Close();
 				if (!File.Exists(_path))
 				{
 					Debug.LogErrorFormat("[WELDANEX DATABASE]datbase file not found. path={0}", _path);
@@ -94,8 +95,8 @@ namespace WeldaNex.Database
 					}
 				}
 
-				// The default replace = false produces REPLACE INTO and true produces INSERT INTO.
-				string sql = replace ? "INSERT INTO " : "REPLACE INTO ";
+				// The default replace = false produces INSERT INTO and true produces REPLACE INTO.
+				string sql = replace ? "REPLACE INTO " : "INSERT INTO ";
                 sql += table;
                 sql += " (" + columnStr + ") ";
                 sql += "VALUES (" + valueCountStr + ");";
@@ -107,8 +108,14 @@ namespace WeldaNex.Database
 					insert.Bind(value_cell);
 				}
 
-				insert.Step();
-				insert.Release();
+				try
+				{
+					insert.Step();
+				}
+				finally
+				{
+					insert.Release();
+				}
 			}
 
 			public void execInsertSQL(string table, Dictionary<string, string> table_value, bool replace = false)//Dictionary<column, value>//
@@ -177,8 +184,9 @@ namespace WeldaNex.Database
 				while (select.Step())
 				{
 					int sqlFieldType;
-					// Every column becomes a string; integers and doubles use the current
-					// culture's ToString, and NULL becomes an empty string as does an empty text.
+					// Every column becomes a string; integers use the current culture's ToString,
+					// doubles the invariant round-trip form, a blob Base64, and NULL becomes an
+					// empty string as does an empty text.
 					string[] columns = select.Names;
 					string fieldValue = string.Empty;
 					Dictionary<string, string> rowData = new Dictionary<string, string>();
@@ -193,14 +201,13 @@ namespace WeldaNex.Database
 							fieldValue = select.GetInteger(columnCell).ToString();
 							break;
 						case SQLiteQuery.SQLITE_FLOAT:
-							fieldValue = select.GetDouble(columnCell).ToString();
+							fieldValue = select.GetDouble(columnCell).ToString("R", System.Globalization.CultureInfo.InvariantCulture);
 							break;
 						case SQLiteQuery.SQLITE_TEXT:
 							fieldValue = select.GetString(columnCell);
 							break;
 						case SQLiteQuery.SQLITE_BLOB:
-							// A blob becomes its array type name rather than its contents.
-							fieldValue = select.GetBlob(columnCell).ToString();
+							fieldValue = System.Convert.ToBase64String(select.GetBlob(columnCell));
 							break;
 						case SQLiteQuery.SQLITE_NULL:
 							fieldValue = string.Empty;
@@ -210,8 +217,8 @@ namespace WeldaNex.Database
 							break;
 						}
 
-						// Duplicate column names in one row, such as from a join, throw here.
-						rowData.Add(columnCell, fieldValue);
+						// Of duplicate column names in one row, such as from a join, the last one stays.
+						rowData[columnCell] = fieldValue;
 					}
 
 					rowArray.Add(rowData);
@@ -241,11 +248,23 @@ namespace WeldaNex.Database
 		/// </summary>
         public static List<Dictionary<string, string>> DirectSelectQuery(string dbPath, string query)
 		{
-			// Opens an unencrypted connection only for this call and closes it afterwards.
+			// Opens an unencrypted connection only for this call and closes it afterwards, even when
+			// the query throws; a missing file gives null.
 			DBInfo dbinfo = new DBInfo(0, dbPath);
 			dbinfo.Open(false, string.Empty);
-			List<Dictionary<string, string>> dataList = dbinfo.execSelectSQL(query, null);
-			dbinfo.Close();
+			if (dbinfo.DB == null)
+			{
+				return null;
+			}
+			List<Dictionary<string, string>> dataList;
+			try
+			{
+				dataList = dbinfo.execSelectSQL(query, null);
+			}
+			finally
+			{
+				dbinfo.Close();
+			}
 			dbinfo = null;
 			return dataList;
 		}
@@ -258,28 +277,37 @@ namespace WeldaNex.Database
 		{
             DBInfo dbinfo = new DBInfo(0, dbPath);
             dbinfo.Open(false, string.Empty);
-
-            int i = 0;
-            foreach (var o in objectList)
+            if (dbinfo.DB == null)
             {
-                if (convFunc != null)
-                {
-                    // convFunc runs before getInsertString, so it can fill fields the insert
-                    // reads.
-                    convFunc(o);
-                }
-
-                // Each row is a separate statement with no surrounding transaction.
-                dbinfo.execInsertSQL(tableName, columns, o.getInsertString());
-
-                if (progressFunc != null)
-                {
-                    // Reports the count of rows written so far, starting at 1.
-                    progressFunc(++i);
-                }
+                return;
             }
 
-            dbinfo.Close();
+            int i = 0;
+            try
+            {
+                foreach (var o in objectList)
+                {
+                    if (convFunc != null)
+                    {
+                        // convFunc runs before getInsertString, so it can fill fields the insert
+                        // reads.
+                        convFunc(o);
+                    }
+
+                    // Each row is a separate statement with no surrounding transaction.
+                    dbinfo.execInsertSQL(tableName, columns, o.getInsertString());
+
+                    if (progressFunc != null)
+                    {
+                        // Reports the count of rows written so far, starting at 1.
+                        progressFunc(++i);
+                    }
+                }
+            }
+            finally
+            {
+                dbinfo.Close();
+            }
             dbinfo = null;
 		}
 
@@ -293,8 +321,18 @@ namespace WeldaNex.Database
         {
             DBInfo dbinfo = new DBInfo(0, dbPath);
             dbinfo.Open(false, string.Empty);
-            dbinfo.execDeleteSQL(tableName);
-            dbinfo.Close();
+            if (dbinfo.DB == null)
+            {
+                return;
+            }
+            try
+            {
+                dbinfo.execDeleteSQL(tableName);
+            }
+            finally
+            {
+                dbinfo.Close();
+            }
             dbinfo = null;
         }
 
@@ -391,7 +429,7 @@ namespace WeldaNex.Database
 		/// <returns>One row data.</returns>
 		public Dictionary<string, string> getRow(int dbCode, string queryBase, string key)
 		{
-			if (!_dbInfoDic.ContainsKey(dbCode))
+			if (!_dbInfoDic.ContainsKey(dbCode) || _dbInfoDic[dbCode].DB == null)
 			{
 				Debug.LogErrorFormat("[WeldaNex.Database]dbCode is not entried. dbCode={0}", dbCode);
 				return null;
@@ -406,8 +444,8 @@ namespace WeldaNex.Database
 			}
 			else
 			{
-				// No match gives an empty dictionary; an unknown code gives null. Parse treats
-				// both as failure.
+				// No match gives an empty dictionary; an unknown or unopened code gives null.
+				// Parse treats both as failure.
 				return new Dictionary<string, string>();
 			}
 		}
@@ -418,7 +456,7 @@ namespace WeldaNex.Database
         /// <returns>All row data in Dictionary multi array.</returns>
         private List<Dictionary<string, string>> getAll(int dbCode, string queryAll)
         {
-            if (!_dbInfoDic.ContainsKey(dbCode))
+            if (!_dbInfoDic.ContainsKey(dbCode) || _dbInfoDic[dbCode].DB == null)
             {
                 Debug.LogErrorFormat("[WeldaNex.Database]dbCode is not entried. dbCode={0}", dbCode);
                 return null;

@@ -164,12 +164,24 @@ namespace WeldaNex.Resource {
         /// LoadAssetBundleから呼ばれる読み込み開始コルーチン
         /// </summary>
         IEnumerator LoadBundleMain(AssetBundleLoadObject abLoadObj, Action<AssetBundle> callback) {
+            // バンドルが見つからない場合はnullを返す
+            if (abLoadObj == null) {
+                callback(null);
+                yield break;
+            }
             int LoadEndCount = 0;
+            bool isDependencyMissing = false;
             var abLoadList = new List<AssetBundleLoadObject>();
             foreach (var fName in abLoadObj.Dependencies) {
                 // Each dependency gets its own queue entry and reference, so dependencies shared
                 // between bundles are downloaded once and released separately.
                 var abDepObj = getAssetBundleLoadObject(fName);
+                if (abDepObj == null) {
+                    // A dependency that can't be found gives null, after the other loads end and
+                    // their references are released below.
+                    isDependencyMissing = true;
+                    continue;
+                }
                 abLoadList.Add(abDepObj);
                 StartCoroutine(abDepObj.LoadEndWait(() => { LoadEndCount++; }));
             }
@@ -181,7 +193,7 @@ namespace WeldaNex.Resource {
             }
 
             //ここにきたら終わっている
-            callback(abLoadObj.BundleBody);
+            callback(isDependencyMissing ? null : abLoadObj.BundleBody);
 
             // References are released only after the callback, so the entry stays queued while the
             // callback uses BundleBody.
@@ -292,7 +304,7 @@ namespace WeldaNex.Resource {
         private void GetObjectBundle<T>(ParsedResourceMST resMst, getObjectCallback callback) where T : UnityEngine.Object {
             LoadAssetBundle(resMst.BundleID, (assetBundle)=> {
                 //AssetBundleオブジェクトを渡してアセットを取得
-                T result = assetBundle.LoadAsset<T>(resMst.ResourceName);
+                T result = (assetBundle == null) ? null : assetBundle.LoadAsset<T>(resMst.ResourceName);
                 if (callback != null) { callback(resMst.ResourceID, result); }
             });
         }

@@ -81,8 +81,7 @@ namespace WeldaNex.Resource {
             Dictionary<string, string> d = new Dictionary<string, string>();
             d.Add("BUNDLE_ID", _bundleID.ToString());
             d.Add("BUNDLE_NAME", _bundleName);
-            // The key here is "PARENT_BUNDLE", while Convert and Columns use "PARENT_BUNDLE_ID".
-            d.Add("PARENT_BUNDLE", _parentBundleID.ToString());
+            d.Add("PARENT_BUNDLE_ID", _parentBundleID.ToString());
             // Enums are written as their integer values. Enum.Parse in Convert accepts both names
             // and numbers.
             d.Add("LOAD_MODE", ((int)_loadMode).ToString());
