@@ -104,10 +104,7 @@ public class AccountManager : WeldaNex.SingletonBase<AccountManager>
         sb.Append(uid.Replace("\t", string.Empty) + "\t");
         sb.Append(pas.Replace("\t", string.Empty) + "\t");
 
-        var str2 = EncryptUtility.EncryptRJ256(sb.ToString());
-        var str3 = WWW.EscapeURL(str2);
-
-        return str3;
+        return WWW.EscapeURL(EncryptUtility.EncryptRJ256(sb.ToString()));
     }
 
     /// <summary>

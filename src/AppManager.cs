@@ -34,9 +34,7 @@ public class AppManager : MonoBehaviour {
     /// </summary>
     public static string getDeviceModelName() {
 
-        var build = string.Empty;
-
-        build = SystemInfo.operatingSystem + "#" + SystemInfo.deviceModel;
+        var build = SystemInfo.operatingSystem + "#" + SystemInfo.deviceModel;
 
         return WWW.EscapeURL(build);
     }

@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using System.Text;
 using UnityEngine;
 using UnityEngine.Purchasing;
 using WeldaNex;
@@ -180,7 +179,7 @@ public class WebDisplay : MonoBehaviour
 
         // Clientデータを保存
         clientData.devicetype = 2;  // iPhone
-        clientData.devicename = AppManager.getDeviceModelName().ToString();
+        clientData.devicename = AppManager.getDeviceModelName();
         clientData.clientversion = AppEnvironmentSettings.Instance.BundleVersion;
         
         // WebViewオブジェクト作成
@@ -396,8 +395,7 @@ public class WebDisplay : MonoBehaviour
 
             case COMMAND_LIST.SAVE_USER_CREDENTIAL:  // ユーザー認証情報引き渡し
                 AppDebug.Log("command : " + keyValueDic[COMMAND_PARAM_LIST.COMMAND_DIV]);
-                bool isSavedUserCredential = false;
-                isSavedUserCredential = AccountManager.SetUserContext(keyValueDic[COMMAND_PARAM_LIST.CREDENTICAL_STRING]);
+                bool isSavedUserCredential = AccountManager.SetUserContext(keyValueDic[COMMAND_PARAM_LIST.CREDENTICAL_STRING]);
                 this.publishJsCode("isSaveUserCredentialFinish(" + isSavedUserCredential.ToString().ToLower() + ")");
                 break;
 
@@ -680,10 +678,7 @@ public class WebDisplay : MonoBehaviour
 
     private void publishJsCode(string code)
     {
-        StringBuilder sb = new StringBuilder();
-        sb.Append(code);
-
-        webViewObject.EvaluateJS(sb.ToString());
+        webViewObject.EvaluateJS(code);
     }
 
     void setLocalTestURL()

@@ -1,5 +1,3 @@
-using System.Text;
-
 /// <summary>
 /// フッター系のベースクラス
 /// </summary>
@@ -58,9 +56,7 @@ public class WebFooterBase : UnityEngine.MonoBehaviour
     protected void publishJsCode(string code)
     {
         // Throws if called before Start has created webViewObject.
-        StringBuilder sb = new StringBuilder();
-        sb.Append(code);
-        webViewObject.EvaluateJS(sb.ToString());
+        webViewObject.EvaluateJS(code);
     }
 
     /// <summary>

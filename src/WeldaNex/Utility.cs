@@ -27,7 +27,7 @@ namespace WeldaNex
         /// </summary>
         public static GameObject CreateWork(GameObject prefab, Transform owner, Vector3 pos)
         {
-            var obj = UnityEngine.Object.Instantiate(prefab) as GameObject;
+            var obj = UnityEngine.Object.Instantiate(prefab);
             // Parent is set before local position and scale, so both are read relative to the
             // owner.
             obj.transform.parent = owner;

@@ -151,8 +151,7 @@ namespace WeldaNex.Database
 
 			public void execUpdateSQLWithPreparedStatement(string table, string queryColums, string[] value, string updateStatement)//table = "SOME_MASTER_T", columns = [{"ONE"}, {"TWO"}, {"THREE"}], value = {1, "2", "3"}, updateStatement = {"ONE = 'TEST' OR","UPDATE_FLAG = '0'"}//
 			{
-                string sql = string.Empty;
-                sql = "UPDATE " + table;
+                string sql = "UPDATE " + table;
                 sql += " SET " + queryColums;
                 sql += " WHERE " + updateStatement + ";";
 
@@ -180,7 +179,6 @@ namespace WeldaNex.Database
 					}
 				}
 
-				int rowCount = 0;
 				while (select.Step())
 				{
 					int sqlFieldType;
@@ -222,8 +220,6 @@ namespace WeldaNex.Database
 					}
 
 					rowArray.Add(rowData);
-
-					rowCount++;
 				}
 
 				select.Release();
@@ -265,7 +261,6 @@ namespace WeldaNex.Database
 			{
 				dbinfo.Close();
 			}
-			dbinfo = null;
 			return dataList;
 		}
 
@@ -308,7 +303,6 @@ namespace WeldaNex.Database
             {
                 dbinfo.Close();
             }
-            dbinfo = null;
 		}
 
         /// <summary>
@@ -333,7 +327,6 @@ namespace WeldaNex.Database
             {
                 dbinfo.Close();
             }
-            dbinfo = null;
         }
 
 		//----------------------------------------------------------
