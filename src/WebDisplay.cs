@@ -183,8 +183,8 @@ public class WebDisplay : MonoBehaviour
         clientData.clientversion = AppEnvironmentSettings.Instance.BundleVersion;
         
         // WebViewオブジェクト作成
-        GameObject hg = new GameObject("WebViewObject");
-        webViewObject = hg.AddComponent<WebViewObject>();
+        GameObject webViewGameObject = new GameObject("WebViewObject");
+        webViewObject = webViewGameObject.AddComponent<WebViewObject>();
         webViewObject.Init((msg) =>
         {
             CommandExecution(msg);
@@ -440,37 +440,37 @@ public class WebDisplay : MonoBehaviour
                 break;
 
             case COMMAND_LIST.SET_ENABLE_FOOTER_MYPAGE:  // フッター（マイページボタン）有効/無効切り替え
-                int encMypage;
-                if (!int.TryParse(keyValueDic[COMMAND_PARAM_LIST.ENABLE], out encMypage))
+                int enableMypage;
+                if (!int.TryParse(keyValueDic[COMMAND_PARAM_LIST.ENABLE], out enableMypage))
                 {
                     AppDebug.Log("command : " + keyValueDic[COMMAND_PARAM_LIST.COMMAND_DIV] + " enableの内容が不正です " + keyValueDic[COMMAND_PARAM_LIST.ENABLE]);
                     return;
                 }
-                footer1.setEnableMypage((encMypage == 0) ? false : true);
-                footer2.setEnableMypage((encMypage == 0) ? false : true);
-                footer3.setEnableMypage((encMypage == 0) ? false : true);
+                footer1.setEnableMypage((enableMypage == 0) ? false : true);
+                footer2.setEnableMypage((enableMypage == 0) ? false : true);
+                footer3.setEnableMypage((enableMypage == 0) ? false : true);
                 break;
             case COMMAND_LIST.SET_ENABLE_FOOTER_MENU:  // フッター（メニューボタン）有効/無効切り替え
-                int encMenu;
-                if (!int.TryParse(keyValueDic[COMMAND_PARAM_LIST.ENABLE], out encMenu))
+                int enableMenu;
+                if (!int.TryParse(keyValueDic[COMMAND_PARAM_LIST.ENABLE], out enableMenu))
                 {
                     AppDebug.Log("command : " + keyValueDic[COMMAND_PARAM_LIST.COMMAND_DIV] + " enableの内容が不正です " + keyValueDic[COMMAND_PARAM_LIST.ENABLE]);
                     return;
                 }
-                footer1.setEnableMenu((encMenu == 0) ? false : true);
-                footer2.setEnableMenu((encMenu == 0) ? false : true);
-                footer3.setEnableMenu((encMenu == 0) ? false : true);
+                footer1.setEnableMenu((enableMenu == 0) ? false : true);
+                footer2.setEnableMenu((enableMenu == 0) ? false : true);
+                footer3.setEnableMenu((enableMenu == 0) ? false : true);
                 break;
             case COMMAND_LIST.SET_ENABLE_FOOTER:  // フッター有効/無効切り替え
-                int encBtn;
-                if (!int.TryParse(keyValueDic[COMMAND_PARAM_LIST.ENABLE], out encBtn))
+                int enableAll;
+                if (!int.TryParse(keyValueDic[COMMAND_PARAM_LIST.ENABLE], out enableAll))
                 {
                     AppDebug.Log("command : " + keyValueDic[COMMAND_PARAM_LIST.COMMAND_DIV] + " enableの内容が不正です " + keyValueDic[COMMAND_PARAM_LIST.ENABLE]);
                     return;
                 }
-                footer1.setEnableAllButton((encBtn == 0) ? false : true);
-                footer2.setEnableAllButton((encBtn == 0) ? false : true, webViewObject);
-                footer3.setEnableAllButton((encBtn == 0) ? false : true);
+                footer1.setEnableAllButton((enableAll == 0) ? false : true);
+                footer2.setEnableAllButton((enableAll == 0) ? false : true, webViewObject);
+                footer3.setEnableAllButton((enableAll == 0) ? false : true);
                 break;
 
             case COMMAND_LIST.GO_TO_START_PAGE:  // 開始ページに戻るボタン
@@ -718,11 +718,11 @@ public class WebDisplay : MonoBehaviour
         }
 
         RequestManager.RequestApiBaseURL<JsonResponce<PurchaseExec>>(
-            @"Purchase/PurchaseExec/", form, (assetCollection) =>
+            @"Purchase/PurchaseExec/", form, (response) =>
             {
                 bool isSuccess = false;
 
-                if (assetCollection.Body != null && assetCollection.Body.ErrorCode == 0)
+                if (response.Body != null && response.Body.ErrorCode == 0)
                 {
                     isSuccess = true;
                 }
@@ -730,11 +730,11 @@ public class WebDisplay : MonoBehaviour
                 if (isSuccess)
                 {
                     purchaser.ConfirmPendingPurchase(product);
-                    adjustTrackPurchaseEvent(assetCollection.Body, backend);
+                    adjustTrackPurchaseEvent(response.Body, backend);
                 }
                 else
                 {
-                    Debug.Log("[決済失敗]PurchaseSuccessEvent ErrorCd:" + (assetCollection.Body != null ? assetCollection.Body.ErrorCode.ToString() : "null"));
+                    Debug.Log("[決済失敗]PurchaseSuccessEvent ErrorCd:" + (response.Body != null ? response.Body.ErrorCode.ToString() : "null"));
                     this.publishJsCode("purchaseFailed()");
                 }
             }, 10.0f);
